@@ -113,7 +113,7 @@ namespace IXVEVO.Vision.Utils.FWFlash
         {
             // The installer is looked for directly inside packagePath, and the method waits for it
             // to exit before logging the exit code.
-            string HPFirmwareInstaller = packagePath + "\\HPFirmwareInstaller.exe";
+            string HPFirmwareInstaller = Path.Combine(packagePath, "HPFirmwareInstaller.exe");
             if (File.Exists(HPFirmwareInstaller))
             {
                 this.LogOut.Notify(700000 + RtnCFWFlash.Code + 18, string.Format("Flashing FW: {0}", HPFirmwareInstaller), 0);

@@ -48,15 +48,16 @@ namespace IXVEVO.Vision.Utils.FWFlash
         /// <param name="ex">The exception to be logged.</param>
         public static void LogException(Exception ex)
         {
-            // Source and StackTrace can be null for an exception that was never thrown, and
-            // calling ToString on them would then throw inside the logger.
+            // StackTrace is null for an exception that was never thrown. Source is null, and frame
+            // 0 has no method, when the exception comes from a runtime wrapper (as under Mono, for
+            // a module that cannot load), so those two are read null-safe.
             LogOut.Error(891111, "Exception: " + (ex.Message).ToString().Trim(), 0);
-            LogOut.Dbg2(891111, "Source: " + (ex.Source).ToString().Trim(), 0);
+            LogOut.Dbg2(891111, "Source: " + ex.Source?.Trim(), 0);
             LogOut.Dbg2(891111, "Stack Trace: " + (ex.StackTrace).ToString().Trim(), 0);
             // Frame 0 of the exception's trace is the method that threw, and line and column are
             // only known when symbol files are present.
             StackTrace st = new StackTrace(ex, true);
-            LogOut.Dbg2(891111, "Method: " + st.GetFrame(0).GetMethod().ReflectedType.FullName, 0);
+            LogOut.Dbg2(891111, "Method: " + st.GetFrame(0).GetMethod()?.ReflectedType.FullName, 0);
             LogOut.Dbg2(891111, "Line: " + st.GetFrame(0).GetFileLineNumber().ToString(), 0);
             LogOut.Dbg2(891111, "Col: " + st.GetFrame(0).GetFileColumnNumber().ToString(), 0);
         }
