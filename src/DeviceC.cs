@@ -36,7 +36,7 @@ namespace IXVEVO.Vision.Utils.FWFlash
         /// The first five exports are required and any failure to resolve them returns false. The
         /// remaining exports are optional: a missing one is logged and leaves its delegate null,
         /// and the methods that use it check for that. Returns true once the required ones are
-        /// bound.
+        /// bound and, where SetDeviceID is exported, the device is selected.
         /// </summary>
         public bool Load(DeviceDll dllPath)
         {
@@ -126,7 +126,8 @@ namespace IXVEVO.Vision.Utils.FWFlash
             }
 
             // SetDeviceID is optional, but when present it is called at once so that the reads
-            // below (serial number and MAC address) target the device named by the DeviceDll.
+            // below (serial number and MAC address) target the device named by the DeviceDll; a
+            // failed selection fails Load.
             IntPtr pHPFI_SetDeviceID = NativeMethods.GetProcAddress(Library, "HPFI_SetDeviceID");
             if (pHPFI_SetDeviceID == IntPtr.Zero)
             {
@@ -145,7 +146,11 @@ namespace IXVEVO.Vision.Utils.FWFlash
                     devid.vid = Int32.Parse(dllPath.DeviceVID, System.Globalization.NumberStyles.HexNumber);
                     devid.pid = Int32.Parse(dllPath.DevicePID, System.Globalization.NumberStyles.HexNumber);
                     devid.uid = dllPath.DeviceUID;
-                    DeviceSetDeviceID.Invoke(ref devid);
+                    if (DeviceSetDeviceID.Invoke(ref devid) != 0)
+                    {
+                        LogOut.Error((int)Logger.LogError.Source_Code_Error, "SetDeviceID call failed for " + dllPath);
+                        return false;
+                    }
                     // These values are kept so that SetChassisType and GetChassisType can select
                     // the same device again before each call.
                     uid = dllPath.DeviceUID;
@@ -167,10 +172,11 @@ namespace IXVEVO.Vision.Utils.FWFlash
                 // field, set before the call.
                 HPFI_SERIAL_NUMBER psn = new HPFI_SERIAL_NUMBER();
                 psn.size = (UIntPtr)Marshal.SizeOf(typeof(HPFI_SERIAL_NUMBER));
-                // The return code of this call is ignored, so a failing read still produces a
-                // string built from whatever the struct holds.
-                DeviceGetSerialNumber.Invoke(ref psn);
-                dllPath.DeviceSerialNumber = psntostring(psn);
+                // A failing read stores no serial number, as when the export is absent.
+                if (DeviceGetSerialNumber.Invoke(ref psn) == 0)
+                {
+                    dllPath.DeviceSerialNumber = psntostring(psn);
+                }
             }
 
             IntPtr pHPFI_GetMACAddress = NativeMethods.GetProcAddress(Library, "HPFI_GetMACAddress");
@@ -428,7 +434,11 @@ namespace IXVEVO.Vision.Utils.FWFlash
                 devid.vid = Int32.Parse(vid, System.Globalization.NumberStyles.HexNumber);
                 devid.pid = Int32.Parse(pid, System.Globalization.NumberStyles.HexNumber);
                 devid.uid = uid;
-                DeviceSetDeviceID.Invoke(ref devid);
+                if (DeviceSetDeviceID.Invoke(ref devid) != 0)
+                {
+                    LogOut.Error((int)Logger.LogError.Source_Code_Error, "SetDeviceID call failed");
+                    return false;
+                }
             }
 
             // When the export is missing, the method returns true without calling anything.
@@ -467,7 +477,11 @@ namespace IXVEVO.Vision.Utils.FWFlash
                 devid.vid = Int32.Parse(vid, System.Globalization.NumberStyles.HexNumber);
                 devid.pid = Int32.Parse(pid, System.Globalization.NumberStyles.HexNumber);
                 devid.uid = uid;
-                DeviceSetDeviceID.Invoke(ref devid);
+                if (DeviceSetDeviceID.Invoke(ref devid) != 0)
+                {
+                    LogOut.Error((int)Logger.LogError.Source_Code_Error, "SetDeviceID call failed");
+                    return false;
+                }
             }
 
             if (DeviceGetChassisType == null)

@@ -20,7 +20,7 @@ namespace IXVEVO.Vision.Utils.FWFlash
             LogOut.Dbg3((int)Logger.LogError.Normal, "Entering IsUSBDeviceConnected()");
 
             string str_query = string.Format("SELECT * FROM Win32_USBHub where PnPDeviceId LIKE '%VID_{0}%' AND PnpDeviceId LIKE '%PID_{1}%' ", EscapeWql(vid), EscapeWql(pid));
-            ManagementObjectSearcher managementObjectSearcher = new ManagementObjectSearcher("root\\CIMV2", str_query);
+            using ManagementObjectSearcher managementObjectSearcher = new ManagementObjectSearcher("root\\CIMV2", str_query);
             
             for (int i = 0; i < timeoutSeconds+1; i++)
             {
@@ -31,7 +31,7 @@ namespace IXVEVO.Vision.Utils.FWFlash
                     Thread.Sleep(1000);
 
 
-                ManagementObjectCollection results = managementObjectSearcher.Get();
+                using ManagementObjectCollection results = managementObjectSearcher.Get();
 
 
                 if (results != null && results.Count > 0)

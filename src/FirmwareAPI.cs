@@ -123,7 +123,11 @@ namespace IXVEVO.Vision.Utils.FWFlash
                 _External_process.OutputDataReceived += OnDataRecieved;
                 _External_process.StartInfo.FileName = HPFirmwareInstaller;
                 _External_process.StartInfo.WindowStyle = ProcessWindowStyle.Normal;
+                // The output is redirected and read as it comes, so each line reaches the log.
+                _External_process.StartInfo.UseShellExecute = false;
+                _External_process.StartInfo.RedirectStandardOutput = true;
                 _External_process.Start();
+                _External_process.BeginOutputReadLine();
                 _External_process.WaitForExit();
                 this.LogOut.Notify(700000 + RtnCFWFlash.Code + 19, string.Format("Flashing exit code: {0}", _External_process.ExitCode), 0);
                 _External_process.Close();
@@ -141,8 +145,9 @@ namespace IXVEVO.Vision.Utils.FWFlash
         private void OnDataRecieved(object sender, DataReceivedEventArgs drea)
         {
             this.LogOut.Dbg3(800000 + RtnCFWFlash.Code, "Entering OnDataRecieved()", 0);
-            // drea.Data is null when the output stream closes.
-            this.LogOut.Normal(500000 + RtnCFWFlash.Code + 9, drea.Data.ToString(), 0);
+            // drea.Data is null when the output stream closes, and that call logs nothing.
+            if (drea.Data != null)
+                this.LogOut.Normal(500000 + RtnCFWFlash.Code + 9, drea.Data.ToString(), 0);
         }
         #endregion DataRecieved
 
@@ -1330,7 +1335,7 @@ namespace IXVEVO.Vision.Utils.FWFlash
             // Starts an immediate forced shutdown through the shutdown command: -s shuts down, -f
             // forces applications closed, and -t 0 means no delay. WaitForExit returns once the
             // command itself exits, which is usually before the system actually goes down.
-            Process p = Process.Start("shutdown", "-f -s -t 0");
+            using Process p = Process.Start("shutdown", "-f -s -t 0");
             p.WaitForExit();
             int i = p.ExitCode;
             this.LogOut.Normal(500000 + RtnCFWFlash.Code, string.Format("shutdown Exit Code:{0}", i), 0);
@@ -1488,7 +1493,7 @@ namespace IXVEVO.Vision.Utils.FWFlash
             this.LogOut.Dbg3(800000 + RtnCFWFlash.Code, "Entering ReadPowerTroubleshooterEventLog()", 0);
 
             bool shouldInstall = false;
-            EventLog PowerEventLog = new EventLog("System");
+            using EventLog PowerEventLog = new EventLog("System");
 
             try
             {
@@ -1528,7 +1533,7 @@ namespace IXVEVO.Vision.Utils.FWFlash
             this.LogOut.Dbg3(800000 + RtnCFWFlash.Code, "Entering ReadKernelPowerEventLog()", 0);
 
             bool shouldInstall = false;
-            EventLog PowerEventLog = new EventLog("System");
+            using EventLog PowerEventLog = new EventLog("System");
 
             try
             {

@@ -60,7 +60,8 @@ namespace IXVEVO.Vision.Utils.FWFlash
         /// </summary>
         public bool haveStage = true;
         /// <summary>
-        /// Filled by InitializeDll in Load and passed back to FinalizeDll in the finalizer.
+        /// Filled by InitializeDll in Load and passed back to FinalizeDll in the finalizer; it stays
+        /// IntPtr.Zero unless Initialize succeeded.
         /// </summary>
         private IntPtr InitHandle;
         private ILogger LogOut;
@@ -79,9 +80,9 @@ namespace IXVEVO.Vision.Utils.FWFlash
         ~FirmwareC()
         {
             LogOut.Dbg3(800000, "Entering ~FirmwareC()");
-            // FinalizeDll is only set once Load resolved HPFI_Finalize, so a failed or missing
-            // Load skips the call, even though InitHandle may still be IntPtr.Zero.
-            if (FinalizeDll != null)
+            // InitHandle is only set once Initialize succeeded, so a failed or missing Load, or a
+            // failed Initialize, skips the call.
+            if (InitHandle != IntPtr.Zero)
                 FinalizeDll(InitHandle);
             if (Library != IntPtr.Zero)
             {
@@ -270,6 +271,7 @@ namespace IXVEVO.Vision.Utils.FWFlash
             if (status != 0)
             {
                 LogOut.Error(900000, "Initialize() returned error for " + dllPath);
+                InitHandle = IntPtr.Zero;
                 return false;
             }
             return true;

@@ -406,15 +406,16 @@ namespace IXVEVO.Vision.Utils.FWFlash
 
             Status = Strings.Status_Installing;
 
-            // Only the force flag is passed on; the device ID and stage flag in the option are not
-            // forwarded to the base install.
-            base.Install(option.force);
+            // The whole option is passed on, so its device ID and stage flag reach the install.
+            base.Install(option);
             switch (InstallResultFirmwareInfo.Result)
             {
                 case HPFI_RESULT.SUCCESS:
                 case HPFI_RESULT.SUCCESS_REBOOT:
                     Status = Strings.Installed;
-                    InstalledVersion = InstallResultFirmwareInfo.Version.ToString();
+                    // Staged firmware is not yet running, so only an install shows its version.
+                    if (!option.stage)
+                        InstalledVersion = InstallResultFirmwareInfo.Version.ToString();
                     break;
 
                 case HPFI_RESULT.DEVICE_NOT_CONNECTED:
@@ -466,8 +467,9 @@ namespace IXVEVO.Vision.Utils.FWFlash
                 return;
             }
 
-            // if expected version does not match the packaged version return error
-            if (this.PackagedFirmwareInfo.Version != this.ExpectedVersion)
+            // if a packaged version was read and does not match the expected one return error;
+            // a failed packaged read gets its own message below
+            if (PackagedFirmwareInfo.Result == HPFI_RESULT.SUCCESS && this.PackagedFirmwareInfo.Version != this.ExpectedVersion)
             {
                 Status = string.Format(Strings.Error_UnexpectedVersion, this.ExpectedVersion.ToString());
                 LogOut.Normal(500000, String.Format("Updating status to {0}", Status), 0);

@@ -256,6 +256,20 @@ namespace IXVEVO.Vision.Utils.FWFlash.Tests
         }
 
         [Fact]
+        public void Install_WithOptionsStagesWhenAsked()
+        {
+            using (StandIn s = new StandIn())
+            {
+                FirmwareDisplay managed = s.Checked().DisplayList[1];
+                managed.Install(new FirmwareOption { stage = true });
+                Assert.Equal("2.1.0.0", s.State("managed.staged"));
+                Assert.Equal("2.0.0.0", s.State("managed.installed"));
+                Assert.Equal("2.0.0.0", managed.InstalledVersion);
+                Assert.Equal(Text("Installed"), managed.Status);
+            }
+        }
+
+        [Fact]
         public void Install_FromTriggerCountsFailedAttempts()
         {
             using (StandIn s = new StandIn())

@@ -54,15 +54,16 @@ namespace IXVEVO.Vision.Utils.FWFlash.Tests
         [InlineData("1.2.0.0", HPFI_RESULT.DEVICE_NOT_CONNECTED, null, true, "Error_NotDetected")]
         [InlineData("1.2.0.0", HPFI_RESULT.DEVICE_NOT_CONNECTED, null, false, "Error_NotConnected")]
         [InlineData("1.1.0.0", HPFI_RESULT.SUCCESS, "1.0.0.0", false, "Error_UnexpectedVersion")]
+        [InlineData(null, HPFI_RESULT.SUCCESS, "1.0.0.0", false, "Error_ReadPackaged_FirmwareMissing")]
         public void FirmwareDisplay_StatusAfterReads(string packaged, HPFI_RESULT installedResult, string installed, bool optional, string status)
         {
             FirmwareDisplay display = new FirmwareDisplay(new FakeFirmware(V("1.2.0.0"), optional,
-                Info(HPFI_RESULT.SUCCESS, packaged), Info(installedResult, installed, "detail")));
+                Info(packaged == null ? HPFI_RESULT.PACKAGED_FIRMWARE_MISSING : HPFI_RESULT.SUCCESS, packaged, "detail"), Info(installedResult, installed, "detail")));
             display.ReadPackagedFirmwareInfo();
             display.ReadInstalledFirmwareInfo();
 
             string expected = Text(status);
-            if (status == "Error_NotConnected") expected += "\ndetail";
+            if (status.StartsWith("Error_Read") || status == "Error_NotConnected") expected += "\ndetail";
             if (status == "Error_UnexpectedVersion") expected = string.Format(expected, "1.2.0.0");
             Assert.Equal(expected, display.Status);
             Assert.Equal(optional ? Text("Tag_Optional") + " Fake" : "Fake", display.Name);
