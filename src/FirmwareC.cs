@@ -305,7 +305,7 @@ namespace IXVEVO.Vision.Utils.FWFlash
             if (!Task.Run(() =>
                 {
                     GetInstalledFirmwareInfo(ref installedFi);
-                }).Wait(TimeSpan.FromMinutes(5)))
+                }).Wait(TimeSpan.FromMinutes(TIMEOUT_MINUTES_INSTALLEDFIRMWAREINFO)))
                 installedFi.result = HPFI_RESULT.TIMEOUT;
             InstalledFirmwareInfo = ToFirmwareInfo(installedFi);
         }
@@ -331,7 +331,7 @@ namespace IXVEVO.Vision.Utils.FWFlash
             if (!Task.Run(() =>
                 {
                     GetPackagedFirmwareInfo(ref packagedFi);
-                }).Wait(TimeSpan.FromMinutes(2)))
+                }).Wait(TimeSpan.FromMinutes(TIMEOUT_MINUTES_PACKAGEDFIRMWAREINFO)))
                 packagedFi.result = HPFI_RESULT.TIMEOUT;
             PackagedFirmwareInfo = ToFirmwareInfo(packagedFi);
         }
@@ -362,7 +362,7 @@ namespace IXVEVO.Vision.Utils.FWFlash
             if (!Task.Run(() =>
                 {
                     InstallDll(ref installedFi);
-                }).Wait(TimeSpan.FromMinutes(10)))
+                }).Wait(TimeSpan.FromMinutes(TIMEOUT_MINUTES_INSTALL)))
                 installedFi.result = HPFI_RESULT.TIMEOUT;
             InstallResultFirmwareInfo = ToFirmwareInfo(installedFi);
         }
@@ -381,7 +381,7 @@ namespace IXVEVO.Vision.Utils.FWFlash
             if (!Task.Run(() =>
                 {
                     StageDll(ref stagedFi);
-                }).Wait(TimeSpan.FromMinutes(10)))
+                }).Wait(TimeSpan.FromMinutes(TIMEOUT_MINUTES_INSTALL)))
                 stagedFi.result = HPFI_RESULT.TIMEOUT;
             // Stage reports through InstallResultFirmwareInfo, the same property Install uses.
             InstallResultFirmwareInfo = ToFirmwareInfo(stagedFi);
@@ -407,7 +407,7 @@ namespace IXVEVO.Vision.Utils.FWFlash
             if (!Task.Run(() =>
             {
                 GetInstalledFirmwareInfo(ref installedFi);
-            }).Wait(TimeSpan.FromMinutes(5)))
+            }).Wait(TimeSpan.FromMinutes(TIMEOUT_MINUTES_INSTALLEDFIRMWAREINFO)))
                 installedFi.result = HPFI_RESULT.TIMEOUT;
             InstalledFirmwareInfo = ToFirmwareInfo(installedFi);
         }
@@ -435,7 +435,7 @@ namespace IXVEVO.Vision.Utils.FWFlash
             if (!Task.Run(() =>
             {
                 InstallDll(ref installedFi);
-            }).Wait(TimeSpan.FromMinutes(10)))
+            }).Wait(TimeSpan.FromMinutes(TIMEOUT_MINUTES_INSTALL)))
                 installedFi.result = HPFI_RESULT.TIMEOUT;
             InstallResultFirmwareInfo = ToFirmwareInfo(installedFi);
         }
@@ -460,7 +460,7 @@ namespace IXVEVO.Vision.Utils.FWFlash
             if (!Task.Run(() =>
             {
                 GetPackagedFirmwareInfo(ref packagedFi);
-            }).Wait(TimeSpan.FromMinutes(2)))
+            }).Wait(TimeSpan.FromMinutes(TIMEOUT_MINUTES_PACKAGEDFIRMWAREINFO)))
                 packagedFi.result = HPFI_RESULT.TIMEOUT;
             PackagedFirmwareInfo = ToFirmwareInfo(packagedFi);
         }

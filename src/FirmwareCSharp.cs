@@ -32,7 +32,7 @@ namespace IXVEVO.Vision.Utils.FWFlash
             var task = Task<FirmwareInfo>.Run(() => { return FirmwareInstallDLL.InstalledFirmwareInfo(); });
             // Within the time limit, task.Result rethrows an exception from the module wrapped in
             // AggregateException.
-            if (task.Wait(TimeSpan.FromMinutes(5)))
+            if (task.Wait(TimeSpan.FromMinutes(TIMEOUT_MINUTES_INSTALLEDFIRMWAREINFO)))
                 InstalledFirmwareInfo = task.Result;
             else
                 InstalledFirmwareInfo = new FirmwareInfo() { Result = HPFI_RESULT.TIMEOUT };
@@ -43,7 +43,7 @@ namespace IXVEVO.Vision.Utils.FWFlash
         {
             LogOut.Dbg3(800000, "Entering ReadPackagedFirmwareInfo()");
             var task = Task<FirmwareInfo>.Run(() => { return FirmwareInstallDLL.PackagedFirmwareInfo(); });
-            if (task.Wait(TimeSpan.FromMinutes(2)))
+            if (task.Wait(TimeSpan.FromMinutes(TIMEOUT_MINUTES_PACKAGEDFIRMWAREINFO)))
                 PackagedFirmwareInfo = task.Result;
             else
                 PackagedFirmwareInfo = new FirmwareInfo() { Result = HPFI_RESULT.TIMEOUT };
@@ -56,7 +56,7 @@ namespace IXVEVO.Vision.Utils.FWFlash
             // This interface level has no force parameter, so bForce is ignored here;
             // FirmwareCSharp20 passes it on.
             var task = Task<FirmwareInfo>.Run(() => { return FirmwareInstallDLL.Install(); });
-            if (task.Wait(TimeSpan.FromMinutes(10)))
+            if (task.Wait(TimeSpan.FromMinutes(TIMEOUT_MINUTES_INSTALL)))
                 InstallResultFirmwareInfo = task.Result;
             else
                 InstallResultFirmwareInfo = new FirmwareInfo() { Result = HPFI_RESULT.TIMEOUT };
@@ -117,7 +117,7 @@ namespace IXVEVO.Vision.Utils.FWFlash
         {
             LogOut.Dbg3(800000, "Entering Install()");
             var task = Task<FirmwareInfo>.Run(() => { return FirmwareInstallDLL.Install(bForce);});
-            if (task.Wait(TimeSpan.FromMinutes(10)))
+            if (task.Wait(TimeSpan.FromMinutes(TIMEOUT_MINUTES_INSTALL)))
                 InstallResultFirmwareInfo = task.Result;
             else
                 InstallResultFirmwareInfo = new FirmwareInfo() { Result = HPFI_RESULT.TIMEOUT };
@@ -130,7 +130,7 @@ namespace IXVEVO.Vision.Utils.FWFlash
             // Stage reports through InstallResultFirmwareInfo, the same property Install uses,
             // within the same 10 minute limit.
             var task = Task<FirmwareInfo>.Run(() => { return FirmwareInstallDLL.Stage(bForce); });
-            if (task.Wait(TimeSpan.FromMinutes(10)))
+            if (task.Wait(TimeSpan.FromMinutes(TIMEOUT_MINUTES_INSTALL)))
                 InstallResultFirmwareInfo = task.Result;
             else
                 InstallResultFirmwareInfo = new FirmwareInfo() { Result = HPFI_RESULT.TIMEOUT };
@@ -166,7 +166,7 @@ namespace IXVEVO.Vision.Utils.FWFlash
             var task = Task<FirmwareInfo>.Run(() => {
                 return FirmwareInstallDLL.Install(option);
             });
-            if (task.Wait(TimeSpan.FromMinutes(10)))
+            if (task.Wait(TimeSpan.FromMinutes(TIMEOUT_MINUTES_INSTALL)))
                 InstallResultFirmwareInfo = task.Result;
             else
                 InstallResultFirmwareInfo = new FirmwareInfo() { Result = HPFI_RESULT.TIMEOUT };
@@ -179,7 +179,7 @@ namespace IXVEVO.Vision.Utils.FWFlash
             LogOut.Dbg3(800000, "Entering ReadInstalledFirmwareInfo()");
             var task = Task<FirmwareInfo>.Run(() => {
                 return FirmwareInstallDLL.InstalledFirmwareInfo(option); });
-            if (task.Wait(TimeSpan.FromMinutes(5)))
+            if (task.Wait(TimeSpan.FromMinutes(TIMEOUT_MINUTES_INSTALLEDFIRMWAREINFO)))
                 InstalledFirmwareInfo = task.Result;
             else
                 InstalledFirmwareInfo = new FirmwareInfo() { Result = HPFI_RESULT.TIMEOUT };
@@ -192,7 +192,7 @@ namespace IXVEVO.Vision.Utils.FWFlash
             LogOut.Dbg3(800000, "Entering ReadPackagedFirmwareInfo()");
             var task = Task<FirmwareInfo>.Run(() => {
                 return FirmwareInstallDLL.PackagedFirmwareInfo(option);});
-            if (task.Wait(TimeSpan.FromMinutes(2)))
+            if (task.Wait(TimeSpan.FromMinutes(TIMEOUT_MINUTES_PACKAGEDFIRMWAREINFO)))
                 PackagedFirmwareInfo = task.Result;
             else
                 PackagedFirmwareInfo = new FirmwareInfo() { Result = HPFI_RESULT.TIMEOUT };
