@@ -978,13 +978,13 @@ namespace IXVEVO.Vision.Utils.FWFlash
                     {
                         int maxAttempts = this.WinRegistry.FlashAttemptMax;
                         // The registry maximum is clamped to the range 0 through 2, and values
-                        // outside it fall back to 2. For example, with a maximum of 2, a counter
-                        // at 0 becomes 1 after one failure, and after a second failure it becomes
-                        // 2 and the entry is removed. A maximum of 0 removes the entry on the
-                        // first failure.
+                        // outside it fall back to the default of 2. For example, with a maximum
+                        // of 2, a counter at 0 becomes 1 after one failure, and after a second
+                        // failure it becomes 2 and the entry is removed. A maximum of 0 removes
+                        // the entry on the first failure.
                         if (maxAttempts < 0 || maxAttempts > 2)
                         {
-                            maxAttempts = 2;
+                            maxAttempts = FWConstants.FLASH_ATTEMPT_MAX_DEFAULT;
                         }
                         // A negative stored count is treated as 0 so that the increment starts at
                         // 1.
@@ -1267,7 +1267,7 @@ namespace IXVEVO.Vision.Utils.FWFlash
                 // After an auto-launch that follows a shutdown update (bit 0 set), firmware that
                 // is still out of date means staging did not apply it. That case is reported as a
                 // failed install rather than offered again.
-                if (IsautoLaunchAfterShutdownUpdate && (WinRegistry.UpdateFirmwareAutoShutdown & 1) == 1)
+                if (IsautoLaunchAfterShutdownUpdate && (WinRegistry.UpdateFirmwareAutoShutdown & FWConstants.SHUTDOWN_UPDATE_BIT) == FWConstants.SHUTDOWN_UPDATE_BIT)
                 {
                     this.Status = Strings.Status_InstallFailed;
                     return;
@@ -1279,7 +1279,7 @@ namespace IXVEVO.Vision.Utils.FWFlash
             {
                 // In the same auto-launch case, nothing being out of date means the shutdown
                 // update worked, so the status reads complete instead of "no out-of-date".
-                if (IsautoLaunchAfterShutdownUpdate && (WinRegistry.UpdateFirmwareAutoShutdown & 1) == 1)
+                if (IsautoLaunchAfterShutdownUpdate && (WinRegistry.UpdateFirmwareAutoShutdown & FWConstants.SHUTDOWN_UPDATE_BIT) == FWConstants.SHUTDOWN_UPDATE_BIT)
                 {
                     this.Status = Strings.Status_InstallComplete;
                 }
@@ -1342,10 +1342,8 @@ namespace IXVEVO.Vision.Utils.FWFlash
         }
         public void DoForceShutdown()
         {
-            // The value 13 is 0x0D, which is EWX_SHUTDOWN | EWX_FORCE | EWX_POWEROFF (1 + 4 + 8)
-            // from the table below. It powers the machine off and forces hung applications to
-            // close.
-            DoShutdown(13);
+            // Powers the machine off and forces hung applications to close.
+            DoShutdown(DLLImports.EWX_SHUTDOWN | DLLImports.EWX_FORCE | DLLImports.EWX_POWEROFF);
         }
 
         /*
@@ -1389,7 +1387,7 @@ namespace IXVEVO.Vision.Utils.FWFlash
             // Enables the shutdown privilege on this process token. ExitWindowsEx needs it to shut
             // the machine down, so without this step the retry loop below would most likely fail
             // every time.
-            retVal = DLLImports.AdjustTokenPrivileges(htok, false, ref tp, 0, (IntPtr)0, (IntPtr)0);
+            retVal = DLLImports.AdjustTokenPrivileges(htok, false, ref tp, 0, IntPtr.Zero, IntPtr.Zero);
             if (Marshal.GetLastWin32Error() != 0)
             {
                 this.LogOut.Error(900000 + RtnCFWFlash.Code, string.Format("AdjustTokenPrivileges fail GetLastWin32Error :{0}", Marshal.GetLastWin32Error()), 0);
@@ -1400,7 +1398,7 @@ namespace IXVEVO.Vision.Utils.FWFlash
             // and without reporting failure to the caller; only the log shows it.
             for (int i = 5; i > 0; i--)
             {
-                if (DLLImports.ExitWindowsEx(flg, 0x80000000u))
+                if (DLLImports.ExitWindowsEx(flg, DLLImports.SHTDN_REASON_FLAG_PLANNED))
                 {
                     break;
                 }
@@ -1458,10 +1456,9 @@ namespace IXVEVO.Vision.Utils.FWFlash
         {
             this.LogOut.Dbg3(800000 + RtnCFWFlash.Code, "Entering SetUpdateShutDown()", 0);
 
-            // Writes 3, so bit 0 is set. DetermineInstallState reads bit 0 of this value to tell
-            // that it was auto-launched after a shutdown update. That check must stay in step with
-            // this value.
-            this.WinRegistry.UpdateFirmwareAutoShutdown = 3;
+            // DetermineInstallState reads the shutdown update bit of this value to tell that it was
+            // auto-launched after a shutdown update.
+            this.WinRegistry.UpdateFirmwareAutoShutdown = FWConstants.SHUTDOWN_UPDATE_BIT | FWConstants.SILENT_UPDATE_BIT;
             string pnpIDStr = "";
             foreach (FirmwareDisplay display in this.DisplayList)
             {
