@@ -38,18 +38,18 @@ namespace IXVEVO.Vision.Utils.FWFlash
         /// and the methods that use it check for that. Returns true once the required ones are
         /// bound and, where SetDeviceID is exported, the device is selected.
         /// </summary>
-        public bool Load(DeviceDll dllPath)
+        public bool Load(DeviceDll deviceDll)
         {
             LogOut.Dbg3((int)Logger.LogError.Normal, "Entering Load()");
-            LogOut.Normal((int)Logger.LogError.Error_Details, "Loading DLL " + dllPath);
-            Library = NativeMethods.LoadLibrary(dllPath.DevicePath);
+            LogOut.Normal((int)Logger.LogError.Error_Details, "Loading DLL " + deviceDll);
+            Library = NativeMethods.LoadLibrary(deviceDll.DevicePath);
 
             // LoadLibrary returns zero on failure, and GetLastWin32Error must be read straight
             // away, before another interop call overwrites it.
             if (Library == IntPtr.Zero)
             {
                 var win32_error = Marshal.GetLastWin32Error();
-                LogOut.Error((int)Logger.LogError.Source_Code_Error, "Failed to load " + dllPath + ". Win32Error=" + win32_error);
+                LogOut.Error((int)Logger.LogError.Source_Code_Error, "Failed to load " + deviceDll + ". Win32Error=" + win32_error);
                 return false;
             }
 
@@ -57,13 +57,13 @@ namespace IXVEVO.Vision.Utils.FWFlash
             if (pHPFI_InterfaceVersion == IntPtr.Zero)
             {
                 var win32_error = Marshal.GetLastWin32Error();
-                LogOut.Error((int)Logger.LogError.Source_Code_Error, "Failed to get HPFI_InterfaceVersion proc address for " + dllPath + ". Win32Error=" + win32_error);
+                LogOut.Error((int)Logger.LogError.Source_Code_Error, "Failed to get HPFI_InterfaceVersion proc address for " + deviceDll + ". Win32Error=" + win32_error);
                 return false;
             }
             InterfaceVersion = (HPFI_InterfaceVersion)Marshal.GetDelegateForFunctionPointer(pHPFI_InterfaceVersion, typeof(HPFI_InterfaceVersion));
             if (InterfaceVersion == null)
             {
-                LogOut.Error((int)Logger.LogError.Source_Code_Error, "Failed to get HPFI_InterfaceVersion function pointer for " + dllPath);
+                LogOut.Error((int)Logger.LogError.Source_Code_Error, "Failed to get HPFI_InterfaceVersion function pointer for " + deviceDll);
                 return false;
             }
 
@@ -71,13 +71,13 @@ namespace IXVEVO.Vision.Utils.FWFlash
             if (pHPFI_DeviceReset == IntPtr.Zero)
             {
                 int win32_error = Marshal.GetLastWin32Error();
-                LogOut.Error((int)Logger.LogError.Source_Code_Error, "Failed to get HPFI_DeviceReset proc address for " + dllPath + ". Win32Error=" + win32_error);
+                LogOut.Error((int)Logger.LogError.Source_Code_Error, "Failed to get HPFI_DeviceReset proc address for " + deviceDll + ". Win32Error=" + win32_error);
                 return false;
             }
             DeviceReset = (HPFI_DeviceReset)Marshal.GetDelegateForFunctionPointer(pHPFI_DeviceReset, typeof(HPFI_DeviceReset));
             if (DeviceReset == null)
             {
-                LogOut.Error((int)Logger.LogError.Source_Code_Error, "Failed to get HPFI_DeviceReset function pointer for " + dllPath);
+                LogOut.Error((int)Logger.LogError.Source_Code_Error, "Failed to get HPFI_DeviceReset function pointer for " + deviceDll);
                 return false;
             }
 
@@ -85,13 +85,13 @@ namespace IXVEVO.Vision.Utils.FWFlash
             if (pHPFI_GetPackageVersion == IntPtr.Zero)
             {
                 int win32_error = Marshal.GetLastWin32Error();
-                LogOut.Error((int)Logger.LogError.Source_Code_Error, "Failed to get HPFI_GetPackageVersion proc address for " + dllPath + ". Win32Error=" + win32_error);
+                LogOut.Error((int)Logger.LogError.Source_Code_Error, "Failed to get HPFI_GetPackageVersion proc address for " + deviceDll + ". Win32Error=" + win32_error);
                 return false;
             }
             DeviceGetPackageVersion = (HPFI_GetPackageVersion)Marshal.GetDelegateForFunctionPointer(pHPFI_GetPackageVersion, typeof(HPFI_GetPackageVersion));
             if (DeviceGetPackageVersion == null)
             {
-                LogOut.Error((int)Logger.LogError.Source_Code_Error, "Failed to get HPFI_GetPackageVersion function pointer for " + dllPath);
+                LogOut.Error((int)Logger.LogError.Source_Code_Error, "Failed to get HPFI_GetPackageVersion function pointer for " + deviceDll);
                 return false;
             }
 
@@ -99,13 +99,13 @@ namespace IXVEVO.Vision.Utils.FWFlash
             if (pHPFI_SetPackageVersion == IntPtr.Zero)
             {
                 int win32_error = Marshal.GetLastWin32Error();
-                LogOut.Error((int)Logger.LogError.Source_Code_Error, "Failed to get HPFI_SetPackageVersion proc address for " + dllPath + ". Win32Error=" + win32_error);
+                LogOut.Error((int)Logger.LogError.Source_Code_Error, "Failed to get HPFI_SetPackageVersion proc address for " + deviceDll + ". Win32Error=" + win32_error);
                 return false;
             }
             DeviceSetPackageVersion = (HPFI_SetPackageVersion)Marshal.GetDelegateForFunctionPointer(pHPFI_SetPackageVersion, typeof(HPFI_SetPackageVersion));
             if (DeviceSetPackageVersion == null)
             {
-                LogOut.Error((int)Logger.LogError.Source_Code_Error, "Failed to get HPFI_SetPackageVersion function pointer for " + dllPath);
+                LogOut.Error((int)Logger.LogError.Source_Code_Error, "Failed to get HPFI_SetPackageVersion function pointer for " + deviceDll);
                 return false;
             }
 
@@ -115,13 +115,13 @@ namespace IXVEVO.Vision.Utils.FWFlash
             if (pHPFI_CheckUpdateCapacity == IntPtr.Zero)
             {
                 int win32_error = Marshal.GetLastWin32Error();
-                LogOut.Warn((int)Logger.LogError.Unexpected_Input, "Failed to get HPFI_CheckUpdateCapacity proc address for " + dllPath + ". Win32Error=" + win32_error);
+                LogOut.Warn((int)Logger.LogError.Unexpected_Input, "Failed to get HPFI_CheckUpdateCapacity proc address for " + deviceDll + ". Win32Error=" + win32_error);
                 return false;
             }
             DeviceCheckUpdateCapacity = (HPFI_CheckUpdateCapacity)Marshal.GetDelegateForFunctionPointer(pHPFI_CheckUpdateCapacity, typeof(HPFI_CheckUpdateCapacity));
             if (DeviceCheckUpdateCapacity == null)
             {
-                LogOut.Warn((int)Logger.LogError.Unexpected_Input, "Failed to get HPFI_CheckUpdateCapacity function pointer for " + dllPath);
+                LogOut.Warn((int)Logger.LogError.Unexpected_Input, "Failed to get HPFI_CheckUpdateCapacity function pointer for " + deviceDll);
                 return false;
             }
 
@@ -132,7 +132,7 @@ namespace IXVEVO.Vision.Utils.FWFlash
             if (pHPFI_SetDeviceID == IntPtr.Zero)
             {
                 int win32_error = Marshal.GetLastWin32Error();
-                LogOut.Warn((int)Logger.LogError.Unexpected_Input, "Failed to get HPFI_SetDeviceID proc address for " + dllPath + ". Win32Error=" + win32_error);
+                LogOut.Warn((int)Logger.LogError.Unexpected_Input, "Failed to get HPFI_SetDeviceID proc address for " + deviceDll + ". Win32Error=" + win32_error);
             }
             else
             {
@@ -143,19 +143,19 @@ namespace IXVEVO.Vision.Utils.FWFlash
                     devid.size = (UIntPtr)Marshal.SizeOf(typeof(HPFI_DEVICEID));
                     // VID and PID are hex strings. A null, empty or non-hex value throws here, and
                     // Load does not catch it.
-                    devid.vid = Int32.Parse(dllPath.DeviceVID, System.Globalization.NumberStyles.HexNumber);
-                    devid.pid = Int32.Parse(dllPath.DevicePID, System.Globalization.NumberStyles.HexNumber);
-                    devid.uid = dllPath.DeviceUID;
+                    devid.vid = Int32.Parse(deviceDll.DeviceVID, System.Globalization.NumberStyles.HexNumber);
+                    devid.pid = Int32.Parse(deviceDll.DevicePID, System.Globalization.NumberStyles.HexNumber);
+                    devid.uid = deviceDll.DeviceUID;
                     if (DeviceSetDeviceID.Invoke(ref devid) != 0)
                     {
-                        LogOut.Error((int)Logger.LogError.Source_Code_Error, "SetDeviceID call failed for " + dllPath);
+                        LogOut.Error((int)Logger.LogError.Source_Code_Error, "SetDeviceID call failed for " + deviceDll);
                         return false;
                     }
                     // These values are kept so that SetChassisType and GetChassisType can select
                     // the same device again before each call.
-                    uid = dllPath.DeviceUID;
-                    vid = dllPath.DeviceVID;
-                    pid = dllPath.DevicePID;
+                    uid = deviceDll.DeviceUID;
+                    vid = deviceDll.DeviceVID;
+                    pid = deviceDll.DevicePID;
                 }
             }
 
@@ -163,7 +163,7 @@ namespace IXVEVO.Vision.Utils.FWFlash
             if (pHPFI_GetSerialNumber == IntPtr.Zero)
             {
                 int win32_error = Marshal.GetLastWin32Error();
-                LogOut.Warn((int)Logger.LogError.Unexpected_Input, "Failed to get pHPFI_GetSerialNumber proc address for " + dllPath + ". Win32Error=" + win32_error);
+                LogOut.Warn((int)Logger.LogError.Unexpected_Input, "Failed to get pHPFI_GetSerialNumber proc address for " + deviceDll + ". Win32Error=" + win32_error);
             }
             else
             {
@@ -175,7 +175,7 @@ namespace IXVEVO.Vision.Utils.FWFlash
                 // A failing read stores no serial number, as when the export is absent.
                 if (DeviceGetSerialNumber.Invoke(ref psn) == 0)
                 {
-                    dllPath.DeviceSerialNumber = psntostring(psn);
+                    deviceDll.DeviceSerialNumber = psntostring(psn);
                 }
             }
 
@@ -193,7 +193,7 @@ namespace IXVEVO.Vision.Utils.FWFlash
                 mac_address_numbers.size = (UIntPtr)Marshal.SizeOf(typeof(HPFI_SERIAL_NUMBER));
                 if (DeviceGetMACAddress.Invoke(ref mac_address_numbers) != 0)
                 {
-                    dllPath.DeviceMACAddress = "N/A";
+                    deviceDll.DeviceMACAddress = "N/A";
                 }
                 else
                 {
@@ -204,7 +204,7 @@ namespace IXVEVO.Vision.Utils.FWFlash
                     // slices.
                     string str_mac = Convert.ToString((int)mac_address_numbers.SN_H, 16).PadLeft(4, '0') + Convert.ToString((int)mac_address_numbers.SN_M, 16).PadLeft(8, '0');
                     str_mac = (str_mac.Substring(0, 2) + ":" + str_mac.Substring(2, 2) + ":" + str_mac.Substring(4, 2) + ":" + str_mac.Substring(6, 2) + ":" + str_mac.Substring(8, 2) + ":" + str_mac.Substring(10, 2)).ToUpper();
-                    dllPath.DeviceMACAddress = str_mac;
+                    deviceDll.DeviceMACAddress = str_mac;
                 }
             }
 
@@ -212,14 +212,14 @@ namespace IXVEVO.Vision.Utils.FWFlash
             if (pHPFI_SetPowerSensitivity == IntPtr.Zero)
             {
                 int win32_error = Marshal.GetLastWin32Error();
-                LogOut.Warn((int)Logger.LogError.Unexpected_Input, "Not support pHPFI_SetPowerSensitivity proc address for " + dllPath);
+                LogOut.Warn((int)Logger.LogError.Unexpected_Input, "Not support pHPFI_SetPowerSensitivity proc address for " + deviceDll);
             }
             else
             {
                 DeviceSetPowerSensitivity = (HPFI_SetPowerSensitivity)Marshal.GetDelegateForFunctionPointer(pHPFI_SetPowerSensitivity, typeof(HPFI_SetPowerSensitivity));
                 if (DeviceSetPowerSensitivity == null)
                 {
-                    LogOut.Warn((int)Logger.LogError.Unexpected_Input, "Not support HPFI_SetPowerSensitivity function pointer for " + dllPath);
+                    LogOut.Warn((int)Logger.LogError.Unexpected_Input, "Not support HPFI_SetPowerSensitivity function pointer for " + deviceDll);
                 }
             }
 
@@ -227,14 +227,14 @@ namespace IXVEVO.Vision.Utils.FWFlash
             if (pHPFI_SetChassisType == IntPtr.Zero)
             {
                 int win32_error = Marshal.GetLastWin32Error();
-                LogOut.Warn((int)Logger.LogError.Unexpected_Input, "Not support pHPFI_SetChassisType proc address for " + dllPath);
+                LogOut.Warn((int)Logger.LogError.Unexpected_Input, "Not support pHPFI_SetChassisType proc address for " + deviceDll);
             }
             else
             {
                 DeviceSetChassisType = (HPFI_SetChassisType)Marshal.GetDelegateForFunctionPointer(pHPFI_SetChassisType, typeof(HPFI_SetChassisType));
                 if (DeviceSetChassisType == null)
                 {
-                    LogOut.Warn((int)Logger.LogError.Unexpected_Input, "Not support HPFI_SetChassisType function pointer for " + dllPath);
+                    LogOut.Warn((int)Logger.LogError.Unexpected_Input, "Not support HPFI_SetChassisType function pointer for " + deviceDll);
                 }
             }
 
@@ -242,14 +242,14 @@ namespace IXVEVO.Vision.Utils.FWFlash
             if (pHPFI_GetChassisType == IntPtr.Zero)
             {
                 int win32_error = Marshal.GetLastWin32Error();
-                LogOut.Warn((int)Logger.LogError.Unexpected_Input, "Not support pHPFI_GetChassisType proc address for " + dllPath);
+                LogOut.Warn((int)Logger.LogError.Unexpected_Input, "Not support pHPFI_GetChassisType proc address for " + deviceDll);
             }
             else
             {
                 DeviceGetChassisType = (HPFI_GetChassisType)Marshal.GetDelegateForFunctionPointer(pHPFI_GetChassisType, typeof(HPFI_GetChassisType));
                 if (DeviceGetChassisType == null)
                 {
-                    LogOut.Warn((int)Logger.LogError.Unexpected_Input, "Not support HPFI_GetChassisType function pointer for " + dllPath);
+                    LogOut.Warn((int)Logger.LogError.Unexpected_Input, "Not support HPFI_GetChassisType function pointer for " + deviceDll);
                 }
             }
             return true;

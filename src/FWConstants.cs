@@ -62,7 +62,7 @@ namespace IXVEVO.Vision.Utils.FWFlash
         /// even if the constant names change.
         /// </summary>
         public const string FIRMWAREUPDATE_SHUTDOWN_UPDATE_NODE = "ShutdownUpdate";
-        public const string FIRMWAREUPDATE_UPDATE_VIA_UPDATE_NODE = "UpdateViaStage";
+        public const string FIRMWAREUPDATE_UPDATE_VIA_STAGE_NODE = "UpdateViaStage";
 
         public const string PID_NODE = "PID";
         public const string VID_NODE = "VID";
@@ -78,7 +78,7 @@ namespace IXVEVO.Vision.Utils.FWFlash
         public const string POPUP_ALLOWED_NODE = "PopupAllowed";
         public const string POPUP_MESSAGE_NODE = "PopupMessage";
 
-        public const string POWERBUTTOMSENSITIVITY_NODE = "PowerButtonSensitivity";
+        public const string POWERBUTTONSENSITIVITY_NODE = "PowerButtonSensitivity";
         public const string DMCDISPLAYNAME_NODE = "DMCDisplayName";
         public const string DMCVERSION_NODE = "DMCVersion";
 

@@ -926,11 +926,11 @@ namespace IXVEVO.Vision.Utils.FWFlash
             {
                 // RPOS packages have no device package version, so the state is taken from the
                 // individual firmware displays instead.
-                foreach (FirmwareDisplay outofdate in this.DisplayList)
+                foreach (FirmwareDisplay display in this.DisplayList)
                 {
-                    if (outofdate.CanInstall())
+                    if (display.CanInstall())
                     {
-                        if (outofdate.OutOfDate() || outofdate.Status == Strings.OutOfDate)
+                        if (display.OutOfDate() || display.Status == Strings.OutOfDate)
                         {
                             PackageVersionOutOfDate = true;
                         }
