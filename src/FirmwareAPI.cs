@@ -70,12 +70,12 @@ namespace IXVEVO.Vision.Utils.FWFlash
 
         #region events
 
-        #region ResulteEvent
+        #region ResultEvent
         private void OnResult(object sender, LoggerEventArgs e)
         {
             this.logEventSndr.OnResult(e);
         }
-        #endregion ResulteEvent
+        #endregion ResultEvent
 
         #region NotifyEvent
         private void OnNotify(object sender, LoggerEventArgs e)
@@ -120,7 +120,7 @@ namespace IXVEVO.Vision.Utils.FWFlash
 
                 Process _External_process = new Process();
 
-                _External_process.OutputDataReceived += OnDataRecieved;
+                _External_process.OutputDataReceived += OnDataReceived;
                 _External_process.StartInfo.FileName = HPFirmwareInstaller;
                 _External_process.StartInfo.WindowStyle = ProcessWindowStyle.Normal;
                 // The output is redirected and read as it comes, so each line reaches the log.
@@ -141,15 +141,15 @@ namespace IXVEVO.Vision.Utils.FWFlash
         }
         #endregion RunExternalFlasher
 
-        #region DataRecieved
-        private void OnDataRecieved(object sender, DataReceivedEventArgs drea)
+        #region DataReceived
+        private void OnDataReceived(object sender, DataReceivedEventArgs drea)
         {
-            this.LogOut.Dbg3(800000 + RtnCFWFlash.Code, "Entering OnDataRecieved()", 0);
+            this.LogOut.Dbg3(800000 + RtnCFWFlash.Code, "Entering OnDataReceived()", 0);
             // drea.Data is null when the output stream closes, and that call logs nothing.
             if (drea.Data != null)
                 this.LogOut.Normal(500000 + RtnCFWFlash.Code + 9, drea.Data.ToString(), 0);
         }
-        #endregion DataRecieved
+        #endregion DataReceived
 
         #endregion additions for External Process Call
 
@@ -1295,12 +1295,12 @@ namespace IXVEVO.Vision.Utils.FWFlash
         }
         #endregion DetermineInstallState
 
-        #region ShowAppoximateTime
+        #region ShowApproximateTime
         public void ShowApproximateTime()
         {
             this.Status = String.Format(Configuration.InstallTimeMinutes == "1" ? Strings.Status_ApproxTimeOne : Strings.Status_ApproxTime, Configuration.InstallTimeMinutes);
         }
-        #endregion ShowAppoximateTime
+        #endregion ShowApproximateTime
 
         #region GetCurrentChassisType
         public ChassisTypes GetCurrentChassisType()

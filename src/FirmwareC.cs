@@ -97,9 +97,9 @@ namespace IXVEVO.Vision.Utils.FWFlash
         /// Writes the raw struct fields as received, before any conversion, so values that fail to
         /// convert still reach the log.
         /// </summary>
-        private void LogHPFIFirmareInfo(HPFI_FIRMWARE_INFO_2 hfi)
+        private void LogHPFIFirmwareInfo(HPFI_FIRMWARE_INFO_2 hfi)
         {
-            LogOut.Dbg3(800000, "Entering LogHPFIFirmareInfo()");
+            LogOut.Dbg3(800000, "Entering LogHPFIFirmwareInfo()");
             LogOut.Normal(500000, "Name=" + hfi.name);
             LogOut.Normal(500000, "Result=" + hfi.result.ToString());
             LogOut.Normal(500000, "Version=" + hfi.version.major.ToString() + "." + hfi.version.minor.ToString() + "." + hfi.version.build.ToString() + "." + hfi.version.revision.ToString());
@@ -115,7 +115,7 @@ namespace IXVEVO.Vision.Utils.FWFlash
         private FirmwareInfo ToFirmwareInfo(HPFI_FIRMWARE_INFO_2 hfi)
         {
             LogOut.Dbg3(800000, "Entering ToFirmwareInfo()");
-            LogHPFIFirmareInfo(hfi);
+            LogHPFIFirmwareInfo(hfi);
             FirmwareInfo ret = new FirmwareInfo();
             ret.Name = hfi.name;
             ret.Result = hfi.result;
@@ -443,7 +443,7 @@ namespace IXVEVO.Vision.Utils.FWFlash
         // only stand alone firmware install can use firmware install options
         override public void ReadPackagedFirmwareInfo(FirmwareOption option)
         {
-            LogOut.Dbg3(800000, "Entering Install()");
+            LogOut.Dbg3(800000, "Entering ReadPackagedFirmwareInfo()");
             HPFI_FIRMWARE_INFO_2 packagedFi = new HPFI_FIRMWARE_INFO_2();
             switch (InterfaceVersion())
             {
