@@ -180,11 +180,7 @@ namespace IXVEVO.Vision.Utils.FWFlash
             }
 
             IntPtr pHPFI_GetMACAddress = NativeMethods.GetProcAddress(Library, "HPFI_GetMACAddress");
-            if (pHPFI_GetMACAddress == IntPtr.Zero)
-            {
-                var win32_error = Marshal.GetLastWin32Error();
-            }
-            else
+            if (pHPFI_GetMACAddress != IntPtr.Zero)
             {
                 DeviceGetMACAddress = (HPFI_GetMACAddress)Marshal.GetDelegateForFunctionPointer(pHPFI_GetMACAddress, typeof(HPFI_GetMACAddress));
                 // The MAC address is returned in the same three-word layout as the serial number.
@@ -211,7 +207,6 @@ namespace IXVEVO.Vision.Utils.FWFlash
             IntPtr pHPFI_SetPowerSensitivity = NativeMethods.GetProcAddress(Library, "HPFI_SetPowerSensitivity");
             if (pHPFI_SetPowerSensitivity == IntPtr.Zero)
             {
-                int win32_error = Marshal.GetLastWin32Error();
                 LogOut.Warn((int)Logger.LogError.Unexpected_Input, "Not support pHPFI_SetPowerSensitivity proc address for " + deviceDll);
             }
             else
@@ -226,7 +221,6 @@ namespace IXVEVO.Vision.Utils.FWFlash
             IntPtr pHPFI_SetChassisType = NativeMethods.GetProcAddress(Library, "HPFI_SetChassisType");
             if (pHPFI_SetChassisType == IntPtr.Zero)
             {
-                int win32_error = Marshal.GetLastWin32Error();
                 LogOut.Warn((int)Logger.LogError.Unexpected_Input, "Not support pHPFI_SetChassisType proc address for " + deviceDll);
             }
             else
@@ -241,7 +235,6 @@ namespace IXVEVO.Vision.Utils.FWFlash
             IntPtr pHPFI_GetChassisType = NativeMethods.GetProcAddress(Library, "HPFI_GetChassisType");
             if (pHPFI_GetChassisType == IntPtr.Zero)
             {
-                int win32_error = Marshal.GetLastWin32Error();
                 LogOut.Warn((int)Logger.LogError.Unexpected_Input, "Not support pHPFI_GetChassisType proc address for " + deviceDll);
             }
             else
@@ -305,10 +298,10 @@ namespace IXVEVO.Vision.Utils.FWFlash
             int ret;
             HPFI_PACKAGE_VERSION ver = new HPFI_PACKAGE_VERSION();
             ver.size = (UIntPtr)Marshal.SizeOf(typeof(HPFI_PACKAGE_VERSION));
-            ver.major = (int)v.Major;
-            ver.minor = (int)v.Minor;
-            ver.build = (int)v.Build;
-            ver.revision = (int)v.Revision;
+            ver.major = v.Major;
+            ver.minor = v.Minor;
+            ver.build = v.Build;
+            ver.revision = v.Revision;
             ret = DeviceSetPackageVersion(ref ver);
             if (ret != 0)
             {
@@ -336,7 +329,7 @@ namespace IXVEVO.Vision.Utils.FWFlash
             int ret;
             HPFI_POWER_SENSITIVITY sensitivity = new HPFI_POWER_SENSITIVITY();
             sensitivity.size = (UIntPtr)Marshal.SizeOf(typeof(HPFI_POWER_SENSITIVITY));
-            sensitivity.powersensitivity = (int)v.Major;
+            sensitivity.powersensitivity = v.Major;
             ret = DeviceSetPowerSensitivity(ref sensitivity);
             if (ret != 0)
             {

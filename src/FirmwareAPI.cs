@@ -147,7 +147,7 @@ namespace IXVEVO.Vision.Utils.FWFlash
             this.LogOut.Dbg3(800000 + RtnCFWFlash.Code, "Entering OnDataReceived()", 0);
             // drea.Data is null when the output stream closes, and that call logs nothing.
             if (drea.Data != null)
-                this.LogOut.Normal(500000 + RtnCFWFlash.Code + 9, drea.Data.ToString(), 0);
+                this.LogOut.Normal(500000 + RtnCFWFlash.Code + 9, drea.Data, 0);
         }
         #endregion DataReceived
 
@@ -1290,7 +1290,7 @@ namespace IXVEVO.Vision.Utils.FWFlash
                 this.SetAndVerifyPackageVersion(false);
 
             }
-            this.LogOut.Normal(500000 + RtnCFWFlash.Code, string.Format("Nothing is out of date."), 0);
+            this.LogOut.Normal(500000 + RtnCFWFlash.Code, "Nothing is out of date.", 0);
 
         }
         #endregion DetermineInstallState
@@ -1337,8 +1337,7 @@ namespace IXVEVO.Vision.Utils.FWFlash
             // command itself exits, which is usually before the system actually goes down.
             using Process p = Process.Start("shutdown", "-f -s -t 0");
             p.WaitForExit();
-            int i = p.ExitCode;
-            this.LogOut.Normal(500000 + RtnCFWFlash.Code, string.Format("shutdown Exit Code:{0}", i), 0);
+            this.LogOut.Normal(500000 + RtnCFWFlash.Code, string.Format("shutdown Exit Code:{0}", p.ExitCode), 0);
         }
         public void DoForceShutdown()
         {
@@ -1441,7 +1440,7 @@ namespace IXVEVO.Vision.Utils.FWFlash
 
             if (getValue != chassisType)
             {
-                this.LogOut.Normal(500000 + RtnCFWFlash.Code, string.Format("Set Chassis type fail..."), 0);
+                this.LogOut.Normal(500000 + RtnCFWFlash.Code, "Set Chassis type fail...", 0);
             }
 
             return true;

@@ -51,9 +51,9 @@ namespace IXVEVO.Vision.Utils.FWFlash
             // StackTrace is null for an exception that was never thrown. Source is null, and frame
             // 0 has no method, when the exception comes from a runtime wrapper (as under Mono, for
             // a module that cannot load), so those two are read null-safe.
-            LogOut.Error(891111, "Exception: " + (ex.Message).ToString().Trim(), 0);
+            LogOut.Error(891111, "Exception: " + ex.Message.Trim(), 0);
             LogOut.Dbg2(891111, "Source: " + ex.Source?.Trim(), 0);
-            LogOut.Dbg2(891111, "Stack Trace: " + (ex.StackTrace).ToString().Trim(), 0);
+            LogOut.Dbg2(891111, "Stack Trace: " + ex.StackTrace.Trim(), 0);
             // Frame 0 of the exception's trace is the method that threw, and line and column are
             // only known when symbol files are present.
             StackTrace st = new StackTrace(ex, true);
