@@ -13,7 +13,7 @@ using static IXVEVO.Vision.Utils.FWFlash.Tests.StandIn;
 namespace IXVEVO.Vision.Utils.FWFlash.Tests
 {
     /// <summary>
-    /// Each job of the library through FirmwareAPI, on the stand-in device, modules, Windows API
+    /// What the library does through FirmwareAPI, on the stand-in device, modules, Windows API
     /// and WMI.
     /// </summary>
     public class FirmwareAPITests
@@ -27,7 +27,7 @@ namespace IXVEVO.Vision.Utils.FWFlash.Tests
             return registry;
         }
 
-        #region 1 configuration
+        #region configuration
         [Fact]
         public void LoadConfiguration_ReadsTitleVersionAndWarnings()
         {
@@ -61,7 +61,7 @@ namespace IXVEVO.Vision.Utils.FWFlash.Tests
         }
         #endregion
 
-        #region 2 device library and update capacity
+        #region device library and update capacity
         [Theory]
         [InlineData("0.0.0.0", true, null)]
         [InlineData("1.101.0.0", false, "Warning! The BIOS version in your platform is not up to date. Please update BIOS first.")]
@@ -81,7 +81,7 @@ namespace IXVEVO.Vision.Utils.FWFlash.Tests
         }
         #endregion
 
-        #region 3 device detection
+        #region device detection
         [Fact]
         public void CheckForDevice_RecordsSerialVersionAndMac()
         {
@@ -106,7 +106,7 @@ namespace IXVEVO.Vision.Utils.FWFlash.Tests
         }
         #endregion
 
-        #region 4 firmware modules
+        #region firmware modules
         [Fact]
         public void LoadFirmwareDLLs_LoadsNativeAndManagedModules()
         {
@@ -146,7 +146,7 @@ namespace IXVEVO.Vision.Utils.FWFlash.Tests
         }
         #endregion
 
-        #region 5 check
+        #region check
         [Fact]
         public void CheckFirmware_ReportsOutOfDateFirmware()
         {
@@ -199,7 +199,7 @@ namespace IXVEVO.Vision.Utils.FWFlash.Tests
         }
         #endregion
 
-        #region 6 install
+        #region install
         [Fact]
         public void Install_InstallsOutOfDateFirmwareAndWritesThePackageVersion()
         {
@@ -317,7 +317,7 @@ namespace IXVEVO.Vision.Utils.FWFlash.Tests
         }
         #endregion
 
-        #region 7 package version, power sensitivity, chassis type
+        #region package version, power sensitivity, chassis type
         [Fact]
         public void DeviceSettings_ReachTheDevice()
         {
@@ -359,7 +359,7 @@ namespace IXVEVO.Vision.Utils.FWFlash.Tests
         }
         #endregion
 
-        #region 8 shutdown update
+        #region shutdown update
         [Fact]
         public void SetUpdateShutDown_RecordsTheUpdateAndRegistersTheRelaunch()
         {
@@ -424,7 +424,7 @@ namespace IXVEVO.Vision.Utils.FWFlash.Tests
         }
         #endregion
 
-        #region 9 power event logs
+        #region power event logs
         private static void WriteEvent(string source, long id, params object[] strings)
         {
             if (!EventLog.SourceExists(source))
@@ -467,7 +467,7 @@ namespace IXVEVO.Vision.Utils.FWFlash.Tests
         }
         #endregion
 
-        #region 10 external flasher
+        #region external flasher
         [Fact]
         public void RunExternalFlasher_RunsThePackageInstaller()
         {
@@ -485,7 +485,7 @@ namespace IXVEVO.Vision.Utils.FWFlash.Tests
         }
         #endregion
 
-        #region 11 caller notifications
+        #region caller notifications
         [Fact]
         public void Caller_HearsPropertyChangesAndLogEvents()
         {

@@ -8,7 +8,7 @@ using static IXVEVO.Vision.Utils.FWFlash.Tests.StandIn;
 namespace IXVEVO.Vision.Utils.FWFlash.Tests
 {
     /// <summary>
-    /// The rules the jobs rest on: firmware statuses, install and out-of-date rules, versions,
+    /// The rules FirmwareAPI rests on: firmware statuses, install and out-of-date rules, versions,
     /// configuration, registry and relaunch registration.
     /// </summary>
     public class RuleTests
