@@ -1069,12 +1069,12 @@ namespace IXVEVO.Vision.Utils.FWFlash
                         }
                         else if (this.Configuration.AllowedFirmwareUpdateMode)
                         {
-                            bool isSDD = display.ShutdownUpdate;
+                            bool isShutdownUpdate = display.ShutdownUpdate;
                             // Once any shutdown-update display is staged, bUpdateOffline stays
                             // true. That stops the package version from being written below,
                             // because the staged firmware is not applied yet.
-                            bUpdateOffline = bUpdateOffline || isSDD;
-                            if (isSDD)
+                            bUpdateOffline = bUpdateOffline || isShutdownUpdate;
+                            if (isShutdownUpdate)
                             {
                                 display.Stage(forceInstall);
                                 this.remainUserToShutDownUpdate = true;

@@ -90,7 +90,7 @@ namespace IXVEVO.Vision.Utils.FWFlash
         }
     }
 
-    // This class implements interface determined by version 20 of the firmware manangement interface.
+    // This class implements interface determined by version 20 of the firmware management interface.
     // Install() now accepts a force parameter. All other calls are not changed.
     public class FirmwareCSharp20: FirmwareCSharp
     {
@@ -138,7 +138,7 @@ namespace IXVEVO.Vision.Utils.FWFlash
         }
     }
 
-    // This class implements interface determined by version 22 of the firmware manangement interface.
+    // This class implements interface determined by version 22 of the firmware management interface.
     // Install and the info reads accept firmware install options.
     public class FirmwareCSharp22 : FirmwareCSharp20
     {

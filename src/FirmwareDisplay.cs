@@ -565,7 +565,7 @@ namespace IXVEVO.Vision.Utils.FWFlash
                 return;
             }
             
-            // Skip the installed version comparision if "unavailable"
+            // Skip the installed version comparison if "unavailable"
             if ( InstalledFirmwareInfo.Result != HPFI_RESULT.VERSION_UNAVAILABLE )
             {
                 // Packaged greater than installed means out of date, e.g. packaged 2.1 against

@@ -43,7 +43,7 @@ namespace IXVEVO.Vision.Utils.FWFlash
         #endregion // private methods
 
         /// <summary>
-        /// Efficently log exception associated data to relieve call sites.
+        /// Efficiently log exception associated data to relieve call sites.
         /// </summary>
         /// <param name="ex">The exception to be logged.</param>
         public static void LogException(Exception ex)
