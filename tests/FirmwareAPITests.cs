@@ -329,7 +329,7 @@ namespace IXVEVO.Vision.Utils.FWFlash.Tests
                 api.SetAndVerifyPackageVersion(true);
                 Assert.Equal("1.2.0.0", s.State("package_version"));
                 Assert.Equal(string.Format(Text("Label_ExistingPackageVersion"), "1.2.0.0"), api.InstalledPackageVersion);
-                Assert.Contains("Package Version:1.2.0.0", s.Log.ToString());
+                Assert.Contains("Package Version:1.2.0.0", s.Log);
 
                 Assert.True(api.SetPowerSensitivity("3"));
                 Assert.Equal("3", s.State("power_sensitivity"));
@@ -338,7 +338,7 @@ namespace IXVEVO.Vision.Utils.FWFlash.Tests
                 Assert.True(loader.LoadDevice(new DeviceDll(Path.Combine(Stubs, "package", "libhpfi.so"), "ABCD", "1234", "")));
                 Assert.True(api.SetChassisType(loader.Device, 10));
                 Assert.Equal("10", s.State("chassis_type"));
-                Assert.Contains("Get chassis Type from device value:10", s.Log.ToString());
+                Assert.Contains("Get chassis Type from device value:10", s.Log);
 
                 s.SetState("connected", "0");
                 Assert.False(api.SetChassisType(loader.Device, 9));
@@ -385,7 +385,7 @@ namespace IXVEVO.Vision.Utils.FWFlash.Tests
                 api.LogEventSender.Error += (sender, e) => errors.Add(e.Message);
                 Assert.True(api.SetUpdateShutDown(true));
                 Assert.Empty(errors);
-                Assert.Contains("Entering DoShutdown()", s.Log.ToString());
+                Assert.Contains("Entering DoShutdown()", s.Log);
             }
         }
 
@@ -398,7 +398,7 @@ namespace IXVEVO.Vision.Utils.FWFlash.Tests
                 Assert.Equal(Stubs, Environment.GetEnvironmentVariable("PATH").Split(Path.PathSeparator)[0]);
                 Assert.True(File.Exists(Path.Combine(Stubs, "shutdown")));
                 new FirmwareAPI().UpdateShutdown();
-                Assert.Contains("shutdown Exit Code:0", s.Log.ToString());
+                Assert.Contains("shutdown Exit Code:0", s.Log);
             }
         }
 

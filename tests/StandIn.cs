@@ -26,7 +26,8 @@ namespace IXVEVO.Vision.Utils.FWFlash.Tests
         public readonly string Folder = Path.Combine(Path.GetTempPath(), "fwflash-" + Guid.NewGuid().ToString("N"));
         public readonly string Name = "Stand-in " + Guid.NewGuid().ToString("N");
         public readonly string Serial = "T" + Guid.NewGuid().ToString("N").Substring(0, 9).ToUpperInvariant();
-        public readonly StringWriter Log = new StringWriter();
+        private readonly StringWriter log = new StringWriter();
+        private readonly TextWriter logWriter;
         private readonly TextWriterTraceListener listener;
 
         public StandIn(Action<XElement> editConfig = null)
@@ -52,8 +53,18 @@ namespace IXVEVO.Vision.Utils.FWFlash.Tests
             {
                 Environment.SetEnvironmentVariable("PATH", Stubs + Path.PathSeparator + search);
             }
-            listener = new TextWriterTraceListener(Log);
+            logWriter = TextWriter.Synchronized(log);
+            listener = new TextWriterTraceListener(logWriter);
             Trace.Listeners.Add(listener);
+        }
+
+        /// <summary>
+        /// The log so far, read under the lock that the listener's writes take, since trace lines
+        /// also come from other threads (a module's finalizer).
+        /// </summary>
+        public string Log
+        {
+            get { lock (logWriter) { return log.ToString(); } }
         }
 
         public string StateFile => Path.Combine(Folder, "device-state.txt");
